@@ -169,8 +169,8 @@ namespace SaveAnywhere
             // and DOSPAWN children of the world grid.
             var roots = new List<GameObject>();
             {
-                Scene active = SceneManager.GetActiveScene();
-                foreach (GameObject g in active.GetRootGameObjects())
+                Scene activeScene = SceneManager.GetActiveScene();
+                foreach (GameObject g in activeScene.GetRootGameObjects())
                     if (g.name.StartsWith("DOSPAWN")) roots.Add(g);
                 if (w.worldGrid != null)
                     foreach (Transform t in w.worldGrid.transform)
