@@ -174,7 +174,7 @@ static class Program
 
     static readonly string[] Shown = { "id", "condition", "favourited", "label", "colorSwatch", "state", "health", "_health",
         "character", "reputation", "hostility", "valueGiven", "startedConvo", "didComment", "hasBeenExamined", "points", "biomeDepth",
-        "alive", "hunger", "thirst", "charType" };
+        "alive", "hunger", "thirst", "charType", "tipName", "tipDesc", "timesQuitPressed" };
 
     /// <summary>What is in the scene: every live object with a game component, its position and the fields a save keeps.</summary>
     static void Objects()
@@ -183,7 +183,11 @@ static class Program
         foreach (GameObject g in Engine.Live())
         {
             var comps = g.GetComponents<Component>().Where(c => c != null && c.GetType().Assembly == game).ToList();
-            if (comps.Count == 0) continue;
+            if (comps.Count == 0)
+            {
+                if (g.transform.parent == null) Console.WriteLine(g.name);
+                continue;
+            }
             var sb = new System.Text.StringBuilder();
             sb.Append(PathOf(g.transform)).Append(" @ ").Append(V(g.transform.position)).Append(g.activeInHierarchy ? "" : " (inactive)").Append(" [");
             sb.Append(string.Join(",", comps.Select(c => c.GetType().Name))).Append("]");
@@ -193,6 +197,13 @@ static class Program
                     object v = c.GetType().GetMember(f, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Any(m => m.DeclaringType.Assembly == game) ? Get(c, f) : null;
                     if (v != null) sb.Append(' ').Append(f).Append('=').Append(Text(v));
                 }
+            var img = g.GetComponent<UnityEngine.UI.Image>();
+            if (img != null && img.sprite != null)
+            {
+                // The icon's pixels, summed, so a changed icon shows.
+                float sum = img.sprite.texture.GetPixels().Sum(p => p.r + 2 * p.g + 3 * p.b + 4 * p.a);
+                sb.Append(" icon=").Append(img.sprite.texture.width).Append('x').Append(img.sprite.texture.height).Append('#').Append(((int)sum).ToString());
+            }
             Console.WriteLine(sb);
         }
         var blocks = Get(Find("WorldGeneration"), "worldBlocks") as ushort[,];

@@ -29,14 +29,15 @@ namespace SaveAnywhere.Tests
         [Fact]
         public void J2_DemoBuildIsRefused()
         {
-            var run = HostRun.Start("screen\nclick \"Open the Steam store page\"\nclick OK\nscreen\nobjects", "--demo");
+            var run = HostRun.Start("screen\nclick \"Open the Steam store page\"\nobjects\nclick OK\nscreen\nobjects", "--demo");
             Assert.Contains("demo detected (game version 0.9.4-demo)", run.Output);
             Assert.DoesNotContain("loaded. F5", run.Output);
             Assert.Contains("DEMO VERSION DETECTED", run.Between("screen", 1));
             Assert.Contains("OpenURL https://store.steampowered.com/app/4576490/", run.Between("click \"Open the Steam store page\""));
             Assert.DoesNotContain("DEMO VERSION DETECTED", run.Between("screen", 2));
             Assert.DoesNotContain("SaveAnywhereRunner", run.Output);
-            Assert.DoesNotContain("SaveAnywhereDemoBlocker", run.After("objects"));
+            Assert.Contains("SaveAnywhereDemoBlocker", run.Between("objects", 1));
+            Assert.DoesNotContain("SaveAnywhereDemoBlocker", run.Between("objects", 2));
         }
 
         [Fact]
@@ -61,7 +62,7 @@ namespace SaveAnywhere.Tests
             Assert.Contains("Multiplayer mod found but switched off: Lobby Mod. Save Anywhere stays on.", run.Output);
             Assert.Contains("Network library loaded by another mod (Mirror.Transports (network library)), but no multiplayer mod found.", run.Output);
             Assert.DoesNotContain("Multiplayer detected", run.Output);
-            Assert.Contains("Saved to slot 1", run.Output);
+            Assert.Contains("Saved layer 1 to slot 1", run.Output);
         }
     }
 
