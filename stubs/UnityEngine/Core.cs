@@ -30,12 +30,7 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public static implicit operator bool(Object o) { return Alive(o); }
 
-        public static void Destroy(Object obj) { Destroy(obj, 0f); }
-        public static void Destroy(Object obj, float t)
-        {
-            if (Alive(obj)) Engine.destroyQueue.Add((obj, Time.time + t));
-        }
-        public static void DestroyImmediate(Object obj) { if (Alive(obj)) Engine.Kill(obj); }
+        public static void Destroy(Object obj) { if (Alive(obj)) Engine.destroyQueue.Add(obj); }
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -45,13 +40,9 @@ namespace UnityEngine
             if (root.home != null) root.home = Engine.ddol;
         }
 
-        public static Object Instantiate(Object original) { return Engine.Clone(original, null, false, null, null); }
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Engine.Clone(original, null, false, position, rotation); }
-        public static Object Instantiate(Object original, Transform parent) { return Engine.Clone(original, parent, false, null, null); }
-        public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) { return Engine.Clone(original, parent, worldPositionStays, null, null); }
         public static T Instantiate<T>(T original) where T : Object { return (T)Engine.Clone(original, null, false, null, null); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Engine.Clone(original, null, false, position, rotation); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)Engine.Clone(original, parent, false, position, rotation); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Engine.Clone(original, parent, false, null, null); }
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Engine.Clone(original, parent, worldPositionStays, null, null); }
 
@@ -68,7 +59,6 @@ namespace UnityEngine
             return list;
         }
         public static Object[] FindObjectsOfType(Type type) { return Found(type).ToArray(); }
-        public static Object FindObjectOfType(Type type) { return Found(type).FirstOrDefault(); }
         public static T[] FindObjectsOfType<T>() where T : Object { return Found(typeof(T)).Cast<T>().ToArray(); }
         public static T FindObjectOfType<T>() where T : Object { return (T)Found(typeof(T)).FirstOrDefault(); }
     }
@@ -80,7 +70,6 @@ namespace UnityEngine
         internal bool active = true;
         internal SceneData home;     // scene of a root object; null for assets
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Engine.active, false) { }
         public GameObject(string name, params Type[] components) : this(name, Engine.active, Array.IndexOf(components, typeof(RectTransform)) >= 0)
         {
@@ -103,7 +92,6 @@ namespace UnityEngine
         public bool activeSelf { get { return active; } }
         public bool activeInHierarchy { get { return active && (tr.parentT == null || tr.parentT.go.activeInHierarchy); } }
         public Scene scene { get { return new Scene(Root.home); } }
-        public int layer { get; set; }
 
         public void SetActive(bool value)
         {
@@ -137,9 +125,6 @@ namespace UnityEngine
                 if (componentType == typeof(RectTransform)) MakeRect();
                 return tr;
             }
-            foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type need in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
             if (Engine.NeedsRect(componentType)) MakeRect();
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.go = this;
@@ -155,9 +140,7 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { return comps.OfType<T>().ToArray(); }
-        public Component[] GetComponents(Type type) { return comps.Where(type.IsInstanceOfType).ToArray(); }
 
         internal void Collect<T>(List<T> list, bool includeInactive)
         {
@@ -165,15 +148,12 @@ namespace UnityEngine
             list.AddRange(comps.OfType<T>());
             foreach (Transform c in tr.children) c.go.Collect(list, includeInactive);
         }
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             Collect(list, includeInactive);
             return list.ToArray();
         }
-        public T GetComponentInChildren<T>() { return GetComponentsInChildren<T>(false).FirstOrDefault(); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
         public T GetComponentInParent<T>()
         {
             for (Transform t = tr; t != null; t = t.parentT)
@@ -200,18 +180,14 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) { return go.GetComponent(type); }
         public T GetComponent<T>() { return go.GetComponent<T>(); }
-        public bool TryGetComponent<T>(out T component) { return go.TryGetComponent(out component); }
         public T[] GetComponents<T>() { return go.GetComponents<T>(); }
-        public T[] GetComponentsInChildren<T>() { return go.GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return go.GetComponentsInChildren<T>(includeInactive); }
-        public T GetComponentInChildren<T>() { return go.GetComponentInChildren<T>(); }
         public T GetComponentInParent<T>() { return go.GetComponentInParent<T>(); }
     }
 
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled { get { return enabled && go != null && go.activeInHierarchy; } }
     }
 
     public class MonoBehaviour : Behaviour
@@ -232,15 +208,9 @@ namespace UnityEngine
             Engine.Step(co);
             return co;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in Engine.coroutines) if (c.owner == (object)this) c.done = true; }
 
-        public void Invoke(string methodName, float time) { Engine.invokes.Add(new Engine.Pending { owner = this, method = methodName, at = Time.time + time, every = -1f }); }
-        public void InvokeRepeating(string methodName, float time, float repeatRate) { Engine.invokes.Add(new Engine.Pending { owner = this, method = methodName, at = Time.time + time, every = repeatRate }); }
+        public void Invoke(string methodName, float time) { Engine.invokes.Add(new Engine.Pending { owner = this, method = methodName, at = Time.time + time }); }
         public bool IsInvoking(string methodName) { return Engine.invokes.Any(p => p.owner == (object)this && p.method == methodName); }
-        public bool IsInvoking() { return Engine.invokes.Any(p => p.owner == (object)this); }
-        public void CancelInvoke() { Engine.invokes.RemoveAll(p => p.owner == (object)this); }
-        public void CancelInvoke(string methodName) { Engine.invokes.RemoveAll(p => p.owner == (object)this && p.method == methodName); }
     }
 
     public class Transform : Component, IEnumerable
@@ -262,22 +232,13 @@ namespace UnityEngine
             get { return parentT == null ? localRotation : parentT.rotation * localRotation; }
             set { localRotation = parentT == null ? value : Quaternion.Euler(value.e - parentT.rotation.e); }
         }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
-        public Vector3 lossyScale { get { return parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale); } }
+        public Vector3 eulerAngles { get { return rotation.eulerAngles; } }
 
-        public Transform parent { get { return parentT; } set { SetParent(value, true); } }
-        public Transform root { get { return go.Root.tr; } }
+        public Transform parent { get { return parentT; } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
         public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
-        public Transform Find(string n)
-        {
-            foreach (Transform c in children) if (c.name == n) return c;
-            return null;
-        }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == (object)parentT) return;
@@ -295,12 +256,6 @@ namespace UnityEngine
             }
             if (go.IsLive && go.activeInHierarchy) Engine.Wake(go);
         }
-        public void SetAsLastSibling()
-        {
-            if (parentT == null) return;
-            parentT.children.Remove(this);
-            parentT.children.Add(this);
-        }
     }
 
     public class RectTransform : Transform
@@ -310,8 +265,6 @@ namespace UnityEngine
         public Vector2 offsetMin { get; set; }
         public Vector2 offsetMax { get; set; }
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-        public Vector2 anchoredPosition { get { return localPosition; } set { localPosition = new Vector3(value.x, value.y, localPosition.z); } }
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
     }
 
     public static partial class Resources
@@ -352,7 +305,6 @@ namespace UnityEngine
             }
             return list.ToArray();
         }
-        public static Object[] LoadAll(string path) { return LoadAll<Object>(path); }
 
         // Every object, assets (prefabs) included.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object

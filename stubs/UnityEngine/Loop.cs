@@ -28,14 +28,14 @@ namespace UnityEngine
         internal static readonly List<GameObject> all = new List<GameObject>();
         internal static SceneData active = new SceneData("Init");
         internal static readonly SceneData ddol = new SceneData("DontDestroyOnLoad");
-        internal static readonly List<(Object obj, float at)> destroyQueue = new List<(Object, float)>();
+        internal static readonly List<Object> destroyQueue = new List<Object>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly List<Pending> invokes = new List<Pending>();
         internal static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
         internal static string pendingScene;
         internal static bool inFrame;
 
-        internal class Pending { public MonoBehaviour owner; public string method; public float at, every; }
+        internal class Pending { public MonoBehaviour owner; public string method; public float at; }
 
         public static void Boot(Assembly game, string dataPath, string version)
         {
@@ -82,8 +82,7 @@ namespace UnityEngine
             {
                 if (!Object.Alive(p.owner)) { invokes.Remove(p); continue; }
                 if (Time.time < p.at) continue;
-                if (p.every < 0f) invokes.Remove(p);
-                else p.at += Mathf.Max(p.every, 0.0001f);
+                invokes.Remove(p);
                 if (p.owner.go.activeInHierarchy) Call(p.owner, p.method);
             }
             GUIRecord.BeginFrame();
@@ -98,12 +97,11 @@ namespace UnityEngine
             foreach (Coroutine co in coroutines.ToArray())
                 if (!co.done && co.wait is WaitForEndOfFrame) Step(co);
             coroutines.RemoveAll(c => c.done);
-            foreach (var d in destroyQueue.ToArray())
-                if (d.at <= Time.time)
-                {
-                    destroyQueue.Remove(d);
-                    Kill(d.obj);
-                }
+            foreach (Object d in destroyQueue.ToArray())
+            {
+                destroyQueue.Remove(d);
+                Kill(d);
+            }
             all.RemoveAll(g => g.destroyed);
             inFrame = false;
             if (pendingScene != null)
@@ -167,7 +165,6 @@ namespace UnityEngine
             if (w is Coroutine c) return c.done;
             if (w is AsyncOperation op) return op.isDone;
             if (w is WaitForSeconds s) return Time.time >= co.until;
-            if (w is CustomYieldInstruction y) return !y.keepWaiting;
             return Time.frameCount > co.frame;
         }
 
@@ -258,7 +255,7 @@ namespace UnityEngine
                 if (other == canvas || !other.enabled || other.renderMode != RenderMode.ScreenSpaceOverlay) continue;
                 if (canvas.renderMode == RenderMode.ScreenSpaceOverlay && other.sortingOrder <= canvas.sortingOrder) continue;
                 if (!HasRaycaster(other)) continue;
-                foreach (UI.Image img in other.GetComponentsInChildren<UI.Image>())
+                foreach (UI.Image img in other.GetComponentsInChildren<UI.Image>(false))
                 {
                     var rt = img.rectTransform;
                     if (img.enabled && img.raycastTarget && rt.anchorMin == Vector2.zero && rt.anchorMax == Vector2.one) return false;
@@ -331,7 +328,6 @@ namespace UnityEngine
             var g = new GameObject(src.name, null, src.tr is RectTransform);
             g.active = src.active;
             g.hideFlags = src.hideFlags;
-            g.layer = src.layer;
             map[src] = g;
             map[src.tr] = g.tr;
             g.tr.localPosition = src.tr.localPosition;
@@ -340,7 +336,7 @@ namespace UnityEngine
             if (src.tr is RectTransform sr && g.tr is RectTransform gr)
             {
                 gr.anchorMin = sr.anchorMin; gr.anchorMax = sr.anchorMax; gr.offsetMin = sr.offsetMin;
-                gr.offsetMax = sr.offsetMax; gr.sizeDelta = sr.sizeDelta; gr.pivot = sr.pivot;
+                gr.offsetMax = sr.offsetMax; gr.sizeDelta = sr.sizeDelta;
             }
             foreach (Component c in src.comps)
             {
@@ -405,13 +401,6 @@ namespace UnityEngine
         internal float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current { get { return null; } }
-        public bool MoveNext() { return keepWaiting; }
-        public void Reset() { }
-    }
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
@@ -424,7 +413,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress { get { return isDone ? 1f : 0f; } }
     }
 
     public static class Time
@@ -432,7 +420,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
         public static float timeSinceLevelLoad { get; internal set; }
         public static int frameCount { get; private set; }
@@ -441,7 +428,6 @@ namespace UnityEngine
         internal static void Advance()
         {
             frameCount++;
-            unscaledDeltaTime = Engine.FrameTime;
             deltaTime = Engine.FrameTime * timeScale;
             time += deltaTime;
             timeSinceLevelLoad += deltaTime;
@@ -549,30 +535,6 @@ namespace UnityEngine
         public RuntimeInitializeLoadType loadType { get; set; }
         public RuntimeInitializeOnLoadMethodAttribute() { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
-    }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
-    }
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute
-    {
-        public readonly float min, max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
     }
 }
 

@@ -64,7 +64,6 @@ namespace UnityEngine
             Array.Copy(colors, px, px.Length);
         }
         public void Apply() { }
-        public bool Reinitialize(int width, int height) { Size(width, height); return true; }
 
         // Reads from RenderTexture.active (bottom-left origin) into this texture at (destX, destY).
         public void ReadPixels(Rect source, int destX, int destY)
@@ -133,7 +132,6 @@ namespace UnityEngine
                     dest.px[y * dest.w + x] = source.At(Mathf.FloorToInt(u * source.w), Mathf.FloorToInt(v * source.h));
                 }
         }
-        public static void Blit(Texture source, RenderTexture dest) { Blit(source, dest, Vector2.one, Vector2.zero); }
     }
 
     public class Sprite : Object
@@ -141,14 +139,8 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect { get { return rect; } }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        {
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
-        }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return Create(texture, rect, pivot, 100f); }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) { return new Sprite { texture = texture, rect = rect }; }
     }
 
     public class Material : Object
@@ -168,10 +160,8 @@ namespace UnityEngine
     {
         Material shared;
         int owner;
-        public bool enabled { get; set; } = true;
         public int sortingOrder { get; set; }
-        public Material sharedMaterial { get { return shared; } set { shared = value; owner = 0; } }
-        // Like Unity: the first use makes this renderer its own copy.
+        // Like Unity: the first use makes this renderer its own copy (a clone gets its own on first use too).
         public Material material
         {
             get
@@ -179,7 +169,6 @@ namespace UnityEngine
                 if (owner != id) { shared = shared == null ? new Material() : new Material(shared); owner = id; }
                 return shared;
             }
-            set { shared = value; owner = id; }
         }
     }
 

@@ -64,7 +64,6 @@ namespace UnityEngine
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
 
     public abstract class UnityEventBase
     {
@@ -90,29 +89,6 @@ namespace UnityEngine.Events
         {
             var e = (UnityEvent)MemberwiseClone();
             e.calls = new List<UnityAction>(calls);
-            return e;
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) { calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { calls.Remove(call); }
-        public void RemoveAllListeners() { calls.Clear(); }
-        public void Invoke(T0 arg0)
-        {
-            foreach (UnityAction<T0> a in calls.ToArray())
-            {
-                try { a(arg0); }
-                catch (Exception e) { Debug.LogException(e); }
-            }
-        }
-        internal override UnityEventBase Copy()
-        {
-            var e = (UnityEvent<T0>)MemberwiseClone();
-            e.calls = new List<UnityAction<T0>>(calls);
             return e;
         }
     }

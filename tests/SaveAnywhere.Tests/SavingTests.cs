@@ -122,3 +122,120 @@ namespace SaveAnywhere.Tests
         }
     }
 }
+
+namespace SaveAnywhere.Tests
+{
+    /// <summary>The rules saving rests on: which slot, the snapshot file, the run type, which refusal.</summary>
+    [Collection("statics")]
+    public class SavingRuleTests
+    {
+        internal static Snapshot Snap(string run, int depth = 0)
+        {
+            var s = new Snapshot { SaveBytes = SaveSystem.Zip("{\"cheatedSave\":false}"), W = 2, H = 3 };
+            s.Hash = Snapshot.HashOf(s.SaveBytes);
+            s.Meta = new Newtonsoft.Json.Linq.JObject { ["depth"] = depth, ["run"] = run };
+            s.Blocks = new ushort[2, 3] { { 1, 2, 3 }, { 4, 5, 65535 } };
+            s.Fluid = new byte[2, 3] { { 0, 9, 0 }, { 255, 0, 1 } };
+            return s;
+        }
+
+        [Fact]
+        public void PickManualSlotKeepsTheRunsSlotElseTheFirstFree()
+        {
+            Statics.NewData(slotCount: 2);
+            Slots.CurrentRun = "a";
+            Slots.CurrentSlot = 0;
+            Assert.Equal(1, Slots.PickManualSlot());
+            Slots.Store(Snap("a"), 1, false, 1, 0f, 0, "Normal", 0);
+            Assert.Equal(2, Slots.PickManualSlot());
+            Slots.CurrentSlot = 11;
+            Assert.Equal(2, Slots.PickManualSlot());
+            Slots.Store(Snap("a"), 2, false, 1, 0f, 0, "Normal", 0);
+            Assert.Equal(0, Slots.PickManualSlot());
+            Slots.CurrentSlot = 1;
+            Assert.Equal(1, Slots.PickManualSlot());
+        }
+
+        [Fact]
+        public void ManualForFindsTheRunsNewestManualSlot()
+        {
+            Statics.NewData();
+            Slots.CurrentRun = "a";
+            Slots.Store(Snap("a"), 1, false, 1, 0f, 0, "", 0);
+            Slots.Store(Snap("a"), 2, false, 1, 0f, 0, "", 0);
+            Slots.CurrentRun = "b";
+            Slots.Store(Snap("b"), 3, false, 1, 0f, 0, "", 0);
+            Assert.Equal(4, Slots.ManualFor(4, "a"));
+            Assert.Equal(2, Slots.ManualFor(11, "a"));
+            Assert.Equal(3, Slots.ManualFor(11, "b"));
+            Assert.Equal(0, Slots.ManualFor(11, "c"));
+            Assert.Equal(0, Slots.ManualFor(11, ""));
+        }
+
+        [Fact]
+        public void SnapshotRoundTripAndHash()
+        {
+            string data = Statics.NewData();
+            string path = Path.Combine(data, "snap.sav");
+            Snapshot s = Snap("r", 4);
+            s.Write(path);
+            Snapshot back = Snapshot.Read(path);
+            Assert.Equal(s.Hash, back.Hash);
+            Assert.Equal(s.SaveBytes, back.SaveBytes);
+            Assert.Equal(4, back.Depth);
+            Assert.Equal("r", (string)back.Meta["run"]);
+            Assert.Equal(s.Blocks, back.Blocks);
+            Assert.Equal(s.Fluid, back.Fluid);
+            Assert.Equal(s.SaveBytes, Snapshot.ReadSaveBytes(path));
+            Assert.Equal("a9993e364706816aba3e25717850c26c9cd0d89d", Snapshot.HashOf(System.Text.Encoding.ASCII.GetBytes("abc")));
+        }
+
+        [Fact]
+        public void RunTypeMatchesPresetsWhateverTheValueType()
+        {
+            Statics.NewData();
+            var run = new System.Collections.Generic.Dictionary<string, object>(RunSettings.GetPreset("normal").presetValues);
+            run["startItems"] = 10;           // the preset has the text "10"
+            run["lootMultiplier"] = "1";
+            WorldGeneration.runSettings = run;
+            Assert.Equal("Normal", RunType.Current());
+            run["startItems"] = "5";
+            run["enemyDamage"] = "1.5";
+            run["amputee"] = true;
+            Assert.Equal("Hardcore", RunType.Current());
+            run["enemyDamage"] = 3.0;
+            Assert.Equal("Custom", RunType.Current());
+            WorldGeneration.runSettings = null;
+            Assert.Equal("", RunType.Current());
+        }
+    }
+
+    public class SavingHostRuleTests
+    {
+        [Fact]
+        public void PrecheckPicksTheSlotAndWarnsWhenAllAreFull()
+        {
+            var run = HostRun.Start(SavingTests.NewRun + "call Saver.Precheck true 0\ncall Saver.Precheck false 3\ncall Saver.Precheck false 0\n" +
+                "set Plugin.SlotCount.Value 1\nkey F5\nwait 2\nset Slots.CurrentSlot 0\ncall Saver.Precheck false 0\nscreen\nwait 5\ncall Saver.Precheck false 0\nscreen");
+            Assert.Contains("Saver.Precheck -> 11", run.Between("call Saver.Precheck true 0"));
+            Assert.Contains("Saver.Precheck -> 3", run.Between("call Saver.Precheck false 3"));
+            Assert.Contains("Saver.Precheck -> 1", run.Between("call Saver.Precheck false 0", 1));
+            for (int n = 2; n <= 3; n++)
+            {
+                Assert.Contains("Saver.Precheck -> 0", run.Between("call Saver.Precheck false 0", n));
+                Assert.Contains("label: All save slots are full. Pause and click Save to pick a slot.", run.Between("screen", n - 1));
+            }
+        }
+
+        [Fact]
+        public void SafetyNamesTheFirstOfTwoDangers()
+        {
+            var run = HostRun.Start(SavingTests.NewRun +
+                "set Limb.totalBleedAmount 30\nset EndLabScript.doTimer true\ncall Safety.Check\n" +
+                "set Body.consciousness 10\ncall Safety.Check\nset WorldGeneration.biomeDepth 9\ncall Safety.Check");
+            Assert.Contains("Safety.Check -> the escape countdown is running", run.Between("call Safety.Check", 1));
+            Assert.Contains("Safety.Check -> you're unconscious", run.Between("call Safety.Check", 2));
+            Assert.Contains("Safety.Check -> you can't save on the final layers", run.Between("call Safety.Check", 3));
+        }
+    }
+}
