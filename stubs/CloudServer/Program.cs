@@ -327,8 +327,7 @@ namespace CloudServer
         public IResult Versions(Call c)
         {
             string slot = c.Route("slot");
-            var list = c.Acc.Slots.GetValueOrDefault(slot);
-            if (list == null) return Err(404, "not_found");
+            var list = c.Acc.Slots.GetValueOrDefault(slot) ?? new List<Ver>();   // a slot with no copies has an empty list
             return Results.Json(new JsonObject { ["versions"] = new JsonArray(list.Select(v => (JsonNode)Entry(slot, v, null)).ToArray()) });
         }
 

@@ -214,6 +214,13 @@ static class Program
             foreach (ushort b in blocks) { sum = sum * 31 + b; if (b != 0) solid++; }
             Console.WriteLine("blocks " + blocks.GetLength(0) + "x" + blocks.GetLength(1) + " solid=" + solid + " hash=" + (sum & 0xffffff).ToString("x6"));
         }
+        var fluid = Get(Find("FluidManager"), "fluid") as byte[,];
+        if (fluid != null)
+        {
+            long sum = 0;
+            foreach (byte b in fluid) sum = sum * 31 + b;
+            Console.WriteLine("fluid hash=" + (sum & 0xffffff).ToString("x6"));
+        }
     }
 
     static string PathOf(Transform t) { return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name; }
@@ -223,6 +230,7 @@ static class Program
     {
         if (v is Vector3 v3) return V(v3);
         if (v is Vector2 v2) return V(v2);
+        if (v is Texture t) return t.GetType().Name + " " + t.width + "x" + t.height;
         if (v is IEnumerable e && !(v is string)) return "[" + string.Join(";", e.Cast<object>().Select(Text)) + "]";
         return Convert.ToString(v, CultureInfo.InvariantCulture);
     }
@@ -230,6 +238,8 @@ static class Program
     static object Get(object o, string name)
     {
         if (o == null) return null;
+        // A component of a named object: "crate(Clone).BuildingEntity".
+        if (o is GameObject go && go.GetComponents<Component>().FirstOrDefault(c => c != null && c.GetType().Name == name) is Component comp) return comp;
         Type t = o as Type ?? o.GetType();
         object target = o is Type ? null : o;
         const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
@@ -258,6 +268,9 @@ static class Program
     /// <summary>The first live component of that type (inactive objects too), or the type itself for statics.</summary>
     static object Find(string typeName)
     {
+        // A live object by its name, for acting on one of several of a kind.
+        GameObject named = Engine.Live().FirstOrDefault(g => g.name == typeName);
+        if (named != null) return named;
         Type t = TypeNamed(typeName);
         if (!typeof(Component).IsAssignableFrom(t)) return t;
         foreach (GameObject g in Engine.Live())

@@ -65,7 +65,7 @@ namespace SaveAnywhere.Tests
             return run;
         }
 
-        public static HostRun Start(string script, string args)
+        public static HostRun StartArgs(string script, string args)
         {
             return Start(script, null, null, args);
         }

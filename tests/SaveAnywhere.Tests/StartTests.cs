@@ -29,7 +29,7 @@ namespace SaveAnywhere.Tests
         [Fact]
         public void J2_DemoBuildIsRefused()
         {
-            var run = HostRun.Start("screen\nclick \"Open the Steam store page\"\nobjects\nclick OK\nscreen\nobjects", "--demo");
+            var run = HostRun.StartArgs("screen\nclick \"Open the Steam store page\"\nobjects\nclick OK\nscreen\nobjects", "--demo");
             Assert.Contains("demo detected (game version 0.9.4-demo)", run.Output);
             Assert.DoesNotContain("loaded. F5", run.Output);
             Assert.Contains("DEMO VERSION DETECTED", run.Between("screen", 1));
@@ -57,7 +57,7 @@ namespace SaveAnywhere.Tests
         [Fact]
         public void J13_SwitchedOffModAndLoneLibraryLeaveItOn()
         {
-            var run = HostRun.Start("library Mirror.Transports\nwait 4\nclick \"No thanks\"\nclick NewGame\nwait 3\nkey F5\nwait 2",
+            var run = HostRun.StartArgs("library Mirror.Transports\nwait 4\nclick \"No thanks\"\nclick NewGame\nwait 3\nkey F5\nwait 2",
                 "--mod \"" + HostRun.BuiltLobbyMod + "\"");
             Assert.Contains("Multiplayer mod found but switched off: Lobby Mod. Save Anywhere stays on.", run.Output);
             Assert.Contains("Network library loaded by another mod (Mirror.Transports (network library)), but no multiplayer mod found.", run.Output);
