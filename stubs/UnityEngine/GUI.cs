@@ -35,7 +35,7 @@ namespace UnityEngine
         internal static void Begin()
         {
             GUI.enabled = true;
-            GUI.color = GUI.backgroundColor = GUI.contentColor = Color.white;
+            GUI.color = Color.white;
             GUI.matrix = Matrix4x4.identity;
             window = null;
         }
@@ -146,7 +146,6 @@ namespace UnityEngine
         public GUIStyle label = new GUIStyle { wordWrap = false };
         public GUIStyle box = new GUIStyle { alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4) };
         public GUIStyle button = new GUIStyle { alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
-        public GUIStyle textField = new GUIStyle { padding = new RectOffset(3, 3, 3, 3) };
         public GUIStyle toggle = new GUIStyle();
         public GUIStyle window = new GUIStyle { alignment = TextAnchor.UpperCenter };
     }
@@ -176,13 +175,9 @@ namespace UnityEngine
 
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
-        internal static string nextControl, focused;
-        internal static int focusedWindow;
 
         public static void Label(Rect position, string text) { GUIRecord.Add("label", text); }
         public static void Label(Rect position, string text, GUIStyle style) { GUIRecord.Add("label", text); }
@@ -198,9 +193,9 @@ namespace UnityEngine
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return GUIRecord.Field(text, maxLength); }
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
-        public static void SetNextControlName(string name) { nextControl = name; }
-        public static void FocusControl(string name) { focused = name; }
-        public static void FocusWindow(int windowID) { focusedWindow = windowID; }
+        // Focus has nothing to show in a recorder.
+        public static void SetNextControlName(string name) { }
+        public static void FocusWindow(int windowID) { }
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { return GUIRecord.Window(id, clientRect, func, text); }
     }
 
@@ -215,13 +210,9 @@ namespace UnityEngine
         public static string TextField(string text, params GUILayoutOption[] options) { return GUIRecord.Field(text, -1); }
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) { return GUIRecord.Field(text, maxLength); }
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static GUILayoutOption Width(float width) { return new GUILayoutOption { kind = "width", value = width }; }
         public static GUILayoutOption Height(float height) { return new GUILayoutOption { kind = "height", value = height }; }
-        public static GUILayoutOption ExpandWidth(bool expand) { return new GUILayoutOption { kind = "expandwidth", value = expand ? 1f : 0f }; }
     }
 }

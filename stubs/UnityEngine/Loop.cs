@@ -469,35 +469,32 @@ namespace UnityEngine
         class Store
         {
             public Dictionary<string, int> Int { get; set; } = new Dictionary<string, int>();
-            public Dictionary<string, float> Float { get; set; } = new Dictionary<string, float>();
             public Dictionary<string, string> String { get; set; } = new Dictionary<string, string>();
         }
         static Store store;
+        static string storeFile;
         static string File { get { return Path.Combine(Application.persistentDataPath, "playerprefs.json"); } }
 
         static Store S
         {
             get
             {
-                if (store != null) return store;
+                // The data folder is the host's to pick, so a new one starts a new store.
+                if (store != null && storeFile == File) return store;
+                store = null;
+                storeFile = File;
                 try { store = System.IO.File.Exists(File) ? JsonSerializer.Deserialize<Store>(System.IO.File.ReadAllText(File)) : null; }
                 catch (Exception e) { Debug.LogWarning("PlayerPrefs: " + e.Message); }
                 return store ?? (store = new Store());
             }
         }
-        static void Clear(string key) { S.Int.Remove(key); S.Float.Remove(key); S.String.Remove(key); }
+        static void Clear(string key) { S.Int.Remove(key); S.String.Remove(key); }
 
         public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int defaultValue) { int v; return S.Int.TryGetValue(key, out v) ? v : defaultValue; }
         public static void SetInt(string key, int value) { Clear(key); S.Int[key] = value; Save(); }
-        public static float GetFloat(string key) { return GetFloat(key, 0f); }
-        public static float GetFloat(string key, float defaultValue) { float v; return S.Float.TryGetValue(key, out v) ? v : defaultValue; }
-        public static void SetFloat(string key, float value) { Clear(key); S.Float[key] = value; Save(); }
-        public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string defaultValue) { string v; return S.String.TryGetValue(key, out v) ? v : defaultValue; }
         public static void SetString(string key, string value) { Clear(key); S.String[key] = value ?? ""; Save(); }
-        public static bool HasKey(string key) { return S.Int.ContainsKey(key) || S.Float.ContainsKey(key) || S.String.ContainsKey(key); }
-        public static void DeleteKey(string key) { Clear(key); Save(); }
         public static void Save()
         {
             Directory.CreateDirectory(Application.persistentDataPath);
@@ -509,7 +506,6 @@ namespace UnityEngine
     {
         public static string persistentDataPath { get; internal set; } = Path.Combine(Path.GetTempPath(), "unity-data").Replace('\\', '/');
         public static string version { get; internal set; } = "1.0";
-        public static bool isPlaying { get { return true; } }
         public static void OpenURL(string url) { Engine.Print("OpenURL " + url); }
     }
 
@@ -546,7 +542,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneData d) { this.d = d; }
         public string name { get { return d == null ? null : d.name; } }
         public int handle { get { return d == null ? 0 : d.handle; } }
-        public bool isLoaded { get { return d != null; } }
         public bool IsValid() { return d != null; }
         public GameObject[] GetRootGameObjects()
         {

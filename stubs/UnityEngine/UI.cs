@@ -15,7 +15,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public int eventMask { get; set; } = -1;
-        public float orthographicSize { get; set; } = 5f;
         public static Camera[] allCameras { get { return FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray(); } }
         public static Camera main { get { return allCameras.FirstOrDefault(); } }
     }
@@ -28,8 +27,6 @@ namespace UnityEngine
     {
         public Vector2 velocity { get; set; }
         public RigidbodyType2D bodyType { get; set; }
-        public float gravityScale { get; set; } = 1f;
-        public bool simulated { get; set; } = true;
     }
 
     public struct RaycastHit2D
@@ -75,7 +72,6 @@ namespace UnityEngine.Events
     {
         List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { calls.Add(call); }
-        public void RemoveListener(UnityAction call) { calls.Remove(call); }
         public void RemoveAllListeners() { calls.Clear(); }
         public void Invoke()
         {
