@@ -110,13 +110,15 @@ namespace SaveAnywhere.Tests
         public void J8_AutoSave()
         {
             var run = HostRun.Start(NewRun + "set Plugin.AutoSaveMinutes.Value 1\nwait 12\nkey Escape\nwait 70\ncall PauseHandler.Unpause\nwait 50\n" +
-                "screen\nwait 15\ncall PlayerCamera.ToMainMenu\nwait 1\nclick Continue\nwait 12\nkey Escape\nclick SaveAnywhereAutoSave\nobjects\nscreen");
+                "screen\nwait 15\ncall PlayerCamera.ToMainMenu\nwait 1\nclick Continue\nwait 12\ncall WorldGeneration.Descend\nwait 13\n" +
+                "key Escape\nclick SaveAnywhereAutoSave\nobjects\nscreen");
             Assert.Contains("Auto-saved layer 1 to the auto-save slot", run.Between("wait 12"));
             Assert.DoesNotContain("Auto-saved", run.Between("wait 70") + run.Between("wait 50"));
             Assert.Contains("Auto-saved layer 1 to the auto-save slot", run.Between("wait 15"));
             // Not right after a restore.
             Assert.Contains("Restored layer 1", run.Between("wait 12", 2));
             Assert.DoesNotContain("Auto-saved", run.Between("wait 12", 2));
+            Assert.Contains("Auto-saved layer 2 to the auto-save slot", run.Between("wait 13"));
             Assert.Contains("tipName=Auto-save: OFF tipDesc=Click to turn auto-saving on.", run.After("objects"));
             Assert.Contains("label: Auto-save turned off.", run.After("screen"));
             Assert.Contains("[AutoSave]\n\n## Save automatically during a run. Can also be toggled from the pause menu.\n# Setting type: Boolean\n# Default value: true\nEnabled = false",
