@@ -103,7 +103,7 @@ namespace SaveAnywhere.Tests
         public void KeywordsMatchGuidNameAndFileWithSeparatorsIgnored()
         {
             Assert.Equal(new[] { "Tools" }, Check(Mod("com.x.late-join", "Tools")));
-            Assert.Equal(new[] { "Casualties-Together" }, Check(Mod("a.b", "Casualties-Together")));
+            Assert.Equal(new[] { "Co-op Tools" }, Check(Mod("a.b", "Co-op Tools")));
             Assert.Equal(new[] { "Helper" }, Check(Mod("a.c", "Helper", "/game/BepInEx/plugins/Net_Play.dll")));
             Assert.Empty(Check(Mod("a.d", "Map Helper", "/game/BepInEx/plugins/maps.dll"), Mod("saveanywhere", "Save Anywhere Coop")));
         }
