@@ -44,7 +44,7 @@ namespace SaveAnywhere.Tests
         public void J13_MultiplayerModTurnsThePluginOff()
         {
             var run = HostRun.Start("click \"No thanks\"\nclick NewGame\nwait 3\nplugin my.lobby.mod \"Lobby Tools\"\nwait 4\nscreen\n" +
-                "click OK\nscreen\nkey F5\nwait 2");
+                "click OK\nscreen\nkey F5\nwait 2\nkey Escape");
             Assert.Contains("Multiplayer detected (Lobby Tools)", run.Output);
             string shown = run.Between("screen", 1);
             Assert.Contains("MULTIPLAYER MOD DETECTED", shown);
@@ -52,6 +52,8 @@ namespace SaveAnywhere.Tests
             Assert.DoesNotContain("MULTIPLAYER MOD DETECTED", run.Between("screen", 2));
             Assert.DoesNotContain("Saving...", run.After("key F5"));
             Assert.False(File.Exists(run.File("SaveAnywhere\\slots.json")));
+            // The pause menu's patch is gone with the rest.
+            Assert.DoesNotContain("Save Anywhere buttons", run.After("key Escape"));
         }
 
         [Fact]
