@@ -240,15 +240,23 @@ static class Program
         if (o == null) return null;
         // A component of a named object: "crate(Clone).BuildingEntity".
         if (o is GameObject go && go.GetComponents<Component>().FirstOrDefault(c => c != null && c.GetType().Name == name) is Component comp) return comp;
-        Type t = o as Type ?? o.GetType();
         object target = o is Type ? null : o;
-        const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
+        MemberInfo m = Member(o as Type ?? o.GetType(), name);
+        if (m is FieldInfo f) return f.IsStatic || target != null ? f.GetValue(target) : null;
+        if (m is PropertyInfo p && (p.GetMethod.IsStatic || target != null)) return p.GetValue(target);
+        return null;
+    }
+
+    /// <summary>A field or plain property of that name, declared on the type or a base, public or not.</summary>
+    static MemberInfo Member(Type t, string name)
+    {
+        const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly;
         for (Type c = t; c != null; c = c.BaseType)
         {
-            FieldInfo f = c.GetField(name, all | BindingFlags.DeclaredOnly);
-            if (f != null) return f.IsStatic || target != null ? f.GetValue(target) : null;
-            PropertyInfo p = c.GetProperty(name, all | BindingFlags.DeclaredOnly);
-            if (p != null && p.GetIndexParameters().Length == 0 && (p.GetMethod.IsStatic || target != null)) return p.GetValue(target);
+            FieldInfo f = c.GetField(name, all);
+            if (f != null) return f;
+            PropertyInfo p = c.GetProperty(name, all);
+            if (p != null && p.GetIndexParameters().Length == 0) return p;
         }
         return null;
     }
@@ -323,17 +331,13 @@ static class Program
     {
         string name;
         object o = Walk(path, out name);
-        Type t = o as Type ?? o.GetType();
         object target = o is Type ? null : o;
-        const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
-        for (Type c = t; c != null; c = c.BaseType)
-        {
-            FieldInfo f = c.GetField(name, all | BindingFlags.DeclaredOnly);
-            if (f != null) { f.SetValue(target, Parse(value, f.FieldType)); Frames(1); Console.WriteLine(path + " = " + value); return; }
-            PropertyInfo p = c.GetProperty(name, all | BindingFlags.DeclaredOnly);
-            if (p != null && p.CanWrite) { p.SetValue(target, Parse(value, p.PropertyType)); Frames(1); Console.WriteLine(path + " = " + value); return; }
-        }
-        throw new ArgumentException("no member " + path);
+        MemberInfo m = Member(o as Type ?? o.GetType(), name);
+        if (m is FieldInfo f) f.SetValue(target, Parse(value, f.FieldType));
+        else if (m is PropertyInfo p && p.CanWrite) p.SetValue(target, Parse(value, p.PropertyType));
+        else throw new ArgumentException("no member " + path);
+        Frames(1);
+        Console.WriteLine(path + " = " + value);
     }
 
     static void Call(string path, List<string> args)
