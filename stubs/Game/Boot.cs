@@ -119,10 +119,10 @@ public static class GameBoot
         Structure("bloodsucker", 30f, typeof(BloodSuckerScript));
 
         Resources.NewPrefab("Special/CrystalDistort").AddComponent<SpriteRenderer>();
-        // Templates the generator copies whole; what is inside is saved on its own.
+        // Templates the generator copies whole. Their direct children are plain, so taking what
+        // is inside leaves the copy matching its template; buildings inside are saved on their own.
         var spawns = Resources.NewPrefab("Special/Spawns");
-        var camp = Child(spawns.transform, "DOSPAWNcamp", Vector3.zero);
-        MakeItem(Child(camp.transform, "bandage", new Vector3(-1f, 0f, 0f)), "bandage");
+        var camp = Child(Child(spawns.transform, "DOSPAWNcamp", Vector3.zero).transform, "supplies", Vector3.zero);
         MakeBuilding(Child(camp.transform, "crate", new Vector3(1f, 0f, 0f)), "crate", 50f);
 
         var pod = Resources.NewPrefab("Lifepod");

@@ -294,6 +294,7 @@ public class WorldGeneration : MonoBehaviour
         // A camp from the spawn templates.
         var camp = Instantiate(Resources.Load<GameObject>("Special/Spawns").transform.GetChild(0).gameObject);
         camp.transform.position = new Vector3(70.5f, Top(70), 0f);
+        OnGround("bandage", 69);
 
         // A few loose things that differ each time a layer is made.
         int extra = 1 + rng.Next(3);

@@ -47,7 +47,7 @@ namespace SaveAnywhere.Tests
             Assert.Equal("R:Structures/crate", Prefabs.ForBuilding(crate));
             // A crate with a lid: only the camp's crate has one, so that template wins over the direct one.
             GameObject spawns = Resources.Load<GameObject>("Special/Spawns");
-            Transform campCrate = spawns.transform.GetChild(0).GetChild(1);
+            Transform campCrate = spawns.transform.GetChild(0).GetChild(0).GetChild(0);
             var roots = AccessTools.Field(typeof(Prefabs), "roots");
             roots.SetValue(null, null);   // built once per process; this boot's templates are wanted
             Transform lid = new GameObject("lid").transform;
@@ -56,7 +56,7 @@ namespace SaveAnywhere.Tests
             {
                 GameObject lidded = Utils.Create("Structures/crate", null);
                 new GameObject("lid").transform.SetParent(lidded.transform, false);
-                Assert.Equal("C:Special/Spawns|0/1", Prefabs.ForBuilding(lidded));
+                Assert.Equal("C:Special/Spawns|0/0/0", Prefabs.ForBuilding(lidded));
             }
             finally
             {
@@ -68,7 +68,7 @@ namespace SaveAnywhere.Tests
             Assert.Equal("N:mystery", Prefabs.ForBuilding(odd));
 
             Assert.Same(Resources.Load<GameObject>("Structures/crate"), Prefabs.Load("R:Structures/crate"));
-            Assert.Same(campCrate.gameObject, Prefabs.Load("C:Special/Spawns|0/1"));
+            Assert.Same(campCrate.gameObject, Prefabs.Load("C:Special/Spawns|0/0/0"));
             Assert.Same(spawns, Prefabs.Load("C:Special/Spawns|"));
             GameObject byName = Prefabs.Load("N:crate");
             Assert.Equal("crate", byName.name);

@@ -15,7 +15,7 @@ namespace SaveAnywhere.Tests
         static string World(string objects)
         {
             return string.Join("\n", objects.Split('\n').Where(l => l.Contains(" [Item") || l.Contains(" [BuildingEntity") || l.StartsWith("blocks") || l.StartsWith("fluid") || l.StartsWith("Player @"))
-                .Where(l => !l.StartsWith("Player/")).Select(l => l.Replace("DOSPAWNcamp(Clone)/", "").Replace("(Clone)", "")).OrderBy(l => l));
+                .Where(l => !l.StartsWith("Player/")).Select(l => l.Replace("DOSPAWNcamp(Clone)/supplies/", "").Replace("(Clone)", "")).OrderBy(l => l));
         }
 
         [Fact]
@@ -26,7 +26,8 @@ namespace SaveAnywhere.Tests
                 "set dynamite(Clone).Item.label mine\ncall backpack(Clone).Container.LoadItem battery(Clone)\ncall crate(Clone).BuildingEntity.Damage 20\n" +
                 "set trader(Clone).TraderScript.reputation 7\nset trader(Clone).TraderScript.valueGiven 30\ncall CrystalBehaviour.Examine\n" +
                 "call minibarrel(Clone).transform.SetParent Pack false\nset Body.transform.position 60,32\nwait 2\nobjects\nkey F5\nwait 3\n" +
-                "call PlayerCamera.ToMainMenu\nwait 2\nclick Continue\nwait 2\nscreen\nwait 2\nobjects");
+                "call PlayerCamera.ToMainMenu\nwait 2\nclick Continue\nwait 2\nscreen\nwait 2\nobjects\n" +
+                "key F5\nwait 3\ncall PlayerCamera.ToMainMenu\nwait 2\nclick Continue\nwait 3\nobjects");
             string before = run.Between("objects", 1), after = run.Between("objects", 2);
             Assert.Contains("Save Anywhere save found for layer 1, restoring it.", run.Output);
             Assert.Matches(@"Restored layer 1 \(\d+ objects\)\.", run.Output);
@@ -44,6 +45,9 @@ namespace SaveAnywhere.Tests
             Assert.Contains("hasBeenExamined=True", after);
             Assert.DoesNotContain("minibarrel(Clone) @ 28.5,33", after);
             Assert.Equal(Regex.Match(before, "blocks .*").Value, Regex.Match(after, "blocks .*").Value);
+            // A second save after Continue keeps the camp the generator made.
+            Assert.Contains("\nDOSPAWNcamp(Clone)", run.Between("objects", 3));
+            Assert.Equal(World(after), World(run.Between("objects", 3)));
         }
 
         [Fact]
