@@ -191,8 +191,8 @@ namespace UnityEngine
         public static string TextField(Rect position, string text) { return GUIRecord.Field(text, -1); }
         public static string TextField(Rect position, string text, int maxLength) { return GUIRecord.Field(text, maxLength); }
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return GUIRecord.Field(text, maxLength); }
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
+        public static void DrawTexture(Rect position, Texture image) { GUIRecord.Add("texture", image.width + "x" + image.height); }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { DrawTexture(position, image); }
         // Focus has nothing to show in a recorder.
         public static void SetNextControlName(string name) { }
         public static void FocusWindow(int windowID) { }

@@ -102,12 +102,12 @@ namespace SaveAnywhere.Tests
                 "click \"SHARE THIS SAVE\"\nwait 1\nscreen\nclick COPY\nclipboard\n" +
                 "click \"DELETE FROM CLOUD\"\nclick \"SURE? DELETE ALL\"\nwait 1\nscreen", null, s.Url);
             // Two saves, two copies: the newest (this PC's) first.
-            Match m = Regex.Match(run.Between("screen", 1),
+            Match m = Regex.Match(run.Screen(1),
                 @"label: NEWEST  \(same as this PC\)  Layer 1, .*run time 00:00:(\d\d).*\n\s*button: REPLACE\n\s*label: Layer 1, .*run time 00:00:(\d\d)");
             Assert.True(m.Success, run.Between("screen", 1));
             Assert.True(int.Parse(m.Groups[1].Value) > int.Parse(m.Groups[2].Value));
             Assert.Contains("Downloaded slot 1 from the cloud", run.Between("click SURE?"));
-            Assert.Matches(@"label: NEWEST  Layer 1.*\n\s*button: REPLACE\n\s*label: \(same as this PC\)  Layer 1", run.Between("screen", 2));
+            Assert.Matches(@"label: NEWEST  Layer 1.*\n\s*button: REPLACE\n\s*label: \(same as this PC\)  Layer 1", run.Screen(2));
             Assert.Contains("Uploaded slot 1 to the cloud", run.Between("click \"UPLOAD THIS PC'S SAVE\""));
             string code = Regex.Match(run.Between("screen", 3), @"label: Share code: ([A-Z2-9]{4}-[A-Z2-9]{4})  works until").Groups[1].Value;
             Assert.NotEqual("", code);

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace SaveAnywhere.Tests
@@ -89,6 +90,9 @@ namespace SaveAnywhere.Tests
             int j = Output.IndexOf("\n> ", i + 1, StringComparison.Ordinal);
             return j < 0 ? Output.Substring(i) : Output.Substring(i, j - i);
         }
+
+        /// <summary>What the n-th "screen" printed, without the drawn textures.</summary>
+        public string Screen(int n = 1) { return Regex.Replace(Between("screen", n), "texture: .*\n", ""); }
 
         public static string BuiltLobbyMod { get { return Built("tests/LobbyMod", "LobbyMod.dll"); } }
     }

@@ -69,7 +69,7 @@ namespace SaveAnywhere.Tests
             var run = HostRun.Start(NewRun + "wait 9\nkey F5\nwait 3\nset SaveSystem.cheated true\nset Slots.CurrentSlot 7\nkey F5\nwait 3\n" +
                 "call PlayerCamera.ToMainMenu\nwait 2\nclick \"SAVE SLOTS\"\nscreen\nclick DELETE 3\nclick SURE?\nscreen\nkey Escape\nscreen\n" +
                 "click \"SAVE SLOTS\"\nclick BACK\nscreen\nclick \"SAVE SLOTS\"\nclick LOAD 2\nwait 5");
-            string cards = run.Between("screen", 1);
+            string cards = run.Screen(1);
             Assert.Matches(@"label: AUTO-SAVE\n(.*\n){1}label: LAYER 1\nlabel: The Surface\nlabel: Scavenger\nlabel: Normal run\nlabel: Run time 00:00:\d\d\nlabel: \w{3} \d+, \d\d:\d\d\nlabel: AUTO-SAVE\nbutton: LOAD\nbutton: DELETE", cards);
             Assert.Matches(@"label: SLOT 1\nlabel: Cheated: FALSE\nlabel: LAYER 1\n(.*\n){5}label: MANUAL\nbutton: LOAD", cards);
             Assert.Contains("label: SLOT 5\nlabel: EMPTY", cards);
@@ -89,8 +89,10 @@ namespace SaveAnywhere.Tests
             var first = HostRun.Start(NewRun + "call LayerArt.Get 3");
             Assert.Contains("Saved 10 layer pictures for the save slot cards.", first.Output);
             Assert.Contains("LayerArt.Get -> Texture2D 64x36", first.Output);
-            var again = HostRun.Start(NewRun, first.Data);
+            var again = HostRun.Start(NewRun + "key F5\nwait 3\ncall PlayerCamera.ToMainMenu\nwait 2\nclick \"SAVE SLOTS\"\nscreen", first.Data);
             Assert.DoesNotContain("layer pictures", again.Output);
+            // The filled card draws its layer's picture under its title.
+            Assert.Matches(@"texture: 64x36\n(texture: .*\n)*label: SLOT 1\n", again.Between("screen"));
             Statics.NewData();
             var png = new Texture2D(2, 2);
             Assert.True(png.LoadImage(File.ReadAllBytes(first.File("SaveAnywhere\\art\\layer3.png"))));
