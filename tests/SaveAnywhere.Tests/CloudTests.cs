@@ -41,7 +41,8 @@ namespace SaveAnywhere.Tests
             Assert.DoesNotContain("CLOUD SETTINGS", on.Between("screen", 3));
             Assert.Matches(@"\[Cloud\][^\[]*Enabled = false[^\[]*Asked = true", Cfg(on));
 
-            var no = HostRun.Start("click \"No thanks\"\nscreen", null, s.Url);
+            var no = HostRun.Start("click \"Open save folder (make a backup)\"\nwait 1\nclick \"No thanks\"\nscreen", null, s.Url);
+            Assert.Contains("explorer.exe " + no.Data.Replace('/', '\\') + "\n", no.Output);
             var again = HostRun.Start("screen", no.Data, s.Url);
             Assert.Contains("button: Cloud saves: OFF", no.After("screen"));
             Assert.DoesNotContain("CLOUD SAVES (VERY", again.Output);
