@@ -291,7 +291,7 @@ public class WorldGeneration : MonoBehaviour
         rope.CalculateTotalLength();
         rope.transform.GetChild(0).localScale = new Vector3(1f, 9f / 25f, 1f);
 
-        // A camp from the spawn templates.
+        // A camp from the spawn templates, with a bandage on the ground beside it.
         var camp = Instantiate(Resources.Load<GameObject>("Special/Spawns").transform.GetChild(0).gameObject);
         camp.transform.position = new Vector3(70.5f, Top(70), 0f);
         OnGround("bandage", 69);
