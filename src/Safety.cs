@@ -40,8 +40,8 @@ namespace SaveAnywhere
 
             if (world.generatingWorld || Loader.Restoring) return "the layer is still loading";
             if (world.biomeOverride != WorldGeneration.OverrideSceneType.none) return "you can't save here";
-            // Layer 9 and every deeper layer are refused.
-            if (world.biomeDepth >= 9) return "you can't save on the final layers";
+            // Layer 9 (biomeDepth 8, since depth is zero-based) and every deeper layer are refused.
+            if (world.biomeDepth >= 8) return "you can't save on the final layers";
             if (!body.alive) return "you're dead";
             if (PlayerCamera.main.selfDestructActive) return "you gave up on this run";
             if (body.isDying || body.isCriticallyDying) return "you're in critical condition, treat your wounds first";

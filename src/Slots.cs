@@ -295,18 +295,24 @@ namespace SaveAnywhere
                 if (!File.Exists(IndexPath)) return list;
                 foreach (var it in JArray.Parse(File.ReadAllText(IndexPath)))
                 {
-                    var s = new SlotInfo();
-                    s.Slot = (int)it["slot"];
-                    s.Run = (string)it["run"];
-                    s.SavedAt = new DateTime((long)it["at"]);
-                    s.Auto = (bool)it["auto"];
-                    s.Layer = (int)it["layer"];
-                    s.RunTime = (float)it["time"];
-                    s.Hash = (string)it["hash"];
-                    s.Character = (int)it["char"];
-                    s.RunType = it["type"] != null ? (string)it["type"] : null;
-                    s.Art = it["art"] != null ? (int)it["art"] : s.Layer - 1;
-                    if (File.Exists(PathOf(s.Slot))) list.Add(s);
+                    // An entry that can't be read is skipped, so the rest are still listed and
+                    // kept when the list is written back.
+                    try
+                    {
+                        var s = new SlotInfo();
+                        s.Slot = (int)it["slot"];
+                        s.Run = (string)it["run"];
+                        s.SavedAt = new DateTime((long)it["at"]);
+                        s.Auto = (bool)it["auto"];
+                        s.Layer = (int)it["layer"];
+                        s.RunTime = (float)it["time"];
+                        s.Hash = (string)it["hash"];
+                        s.Character = (int)it["char"];
+                        s.RunType = it["type"] != null ? (string)it["type"] : null;
+                        s.Art = it["art"] != null ? (int)it["art"] : s.Layer - 1;
+                        if (File.Exists(PathOf(s.Slot))) list.Add(s);
+                    }
+                    catch (Exception e) { Plugin.Log.LogWarning("Skipped an entry of the save slot list: " + e.Message); }
                 }
             }
             catch (Exception e) { Plugin.Log.LogWarning("Couldn't read the save slot list: " + e.Message); }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -30,6 +31,12 @@ namespace SaveAnywhere.Tests
             // The game writes the layer to continue at; the save holds the current one.
             Assert.Equal(0, (int)JObject.Parse(SaveSystem.Unzip(File.ReadAllBytes(run.File("save.sv"))))["biome"]);
             Assert.Contains("label: Pick a slot first: pause and click Save.", run.Between("screen", 3));
+
+            // An entry of the slot list that can't be read doesn't take the other slots with it.
+            slots.Insert(0, new JObject { ["slot"] = 4 });
+            File.WriteAllText(run.File("SaveAnywhere\\slots.json"), slots.ToString());
+            HostRun.Start(NewRun + "set Slots.CurrentSlot 2\nkey F5\nwait 2", run.Data);
+            Assert.Equal(new[] { 1, 2 }, JArray.Parse(File.ReadAllText(run.File("SaveAnywhere\\slots.json"))).Select(x => (int)x["slot"]));
         }
 
         [Fact]
@@ -237,7 +244,7 @@ namespace SaveAnywhere.Tests
         {
             var run = HostRun.Start(SavingTests.NewRun +
                 "set Limb.totalBleedAmount 30\nset EndLabScript.doTimer true\ncall Safety.Check\n" +
-                "set Body.consciousness 10\ncall Safety.Check\nset WorldGeneration.biomeDepth 9\ncall Safety.Check");
+                "set Body.consciousness 10\ncall Safety.Check\nset WorldGeneration.biomeDepth 8\ncall Safety.Check");
             Assert.Contains("Safety.Check -> the escape countdown is running", run.Between("call Safety.Check", 1));
             Assert.Contains("Safety.Check -> you're unconscious", run.Between("call Safety.Check", 2));
             Assert.Contains("Safety.Check -> you can't save on the final layers", run.Between("call Safety.Check", 3));
