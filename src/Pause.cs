@@ -171,8 +171,8 @@ namespace SaveAnywhere
             // button will take in the handler's lists, which is the index its stretch is undone
             // at. The auto-save button must stay first, because Build and Refresh read it as
             // made[0].
-            Add(ph, positions, tpl, "SaveAnywhereAutoSave", Unscale(saveAt, positions.Count), autoOnSpr, "Auto-save", "", Runner.ClickAuto);
-            Add(ph, positions, tpl, "SaveAnywhereSave", Unscale(autoAt, positions.Count), saveSpr, "Save", "Save your game right here, to a slot you pick.", Runner.ClickSave);
+            Add(ph, positions, tpl, "SaveAnywhereAutoSave", Unscale(autoAt, positions.Count), autoOnSpr, "Auto-save", "", Runner.ClickAuto);
+            Add(ph, positions, tpl, "SaveAnywhereSave", Unscale(saveAt, positions.Count), saveSpr, "Save", "Save your game right here, to a slot you pick.", Runner.ClickSave);
             Add(ph, positions, tpl, "SaveAnywhereSaveQuit", Unscale(quitAt, positions.Count), quitSpr, "Save & Quit", "Save to your current slot and go back to the main menu.", Runner.ClickSaveQuit);
 
             if (made.Count > 0)
