@@ -492,8 +492,8 @@ namespace SaveAnywhere
                 {
                     shareCode = null; shareMsg = "Making a share code...";
                     // The callback runs after later frames, so the slot is kept here. Writing it
-                    // to shareSlot ties the code to that slot, and OpenPanel clears the code for
-                    // any other slot.
+                    // to shareSlot ties the code to that slot: only that slot's panel shows it,
+                    // and OpenPanel clears the code for any other slot.
                     int thisSlot = slot;   // the card's own, which could be auto-save
                     Runner.Run(Cloud.Share(thisSlot, delegate (string c, string until, string err)
                     {
@@ -503,7 +503,7 @@ namespace SaveAnywhere
                 GUI.enabled = true;
                 y += 40f;
 
-                if (shareCode != null)
+                if (shareCode != null && shareSlot == slot)
                 {
                     // An 8-character code is shown as two groups of 4 joined by a dash. Any other
                     // length is shown as is. COPY copies the form shown.
@@ -516,7 +516,7 @@ namespace SaveAnywhere
                     }
                     y += 40f;
                 }
-                else if (!string.IsNullOrEmpty(shareMsg))
+                else if (shareSlot == slot && !string.IsNullOrEmpty(shareMsg))
                 {
                     GUI.Label(new Rect(p.x + 20f, y, w - 40f, 32f), "<color=#ffd27f>" + shareMsg + "</color>", cloudSmall);
                     y += 40f;
