@@ -117,7 +117,7 @@ namespace SaveAnywhere
         /// <summary>
         /// Slot 11 is the auto-save and is called "auto" in the cloud. SlotNum maps it back.
         /// </summary>
-        internal static string SlotName(int slot) { return slot == 11 ? "auto" : slot.ToString(); }
+        internal static string SlotName(int slot) { return slot == Slots.AutoSlot ? "auto" : slot.ToString(); }
 
         /// <summary>
         /// One queued upload: the slot's cloud name, plus the save bytes and summary captured when
@@ -389,7 +389,7 @@ namespace SaveAnywhere
         /// <summary>Turns a cloud slot name back to a number (auto is 11), or -1.</summary>
         internal static int SlotNum(string name)
         {
-            if (name == "auto") return 11;
+            if (name == "auto") return Slots.AutoSlot;
             int n;
             // Any other non-number name gives -1. Callers skip slots that aren't above 0.
             return int.TryParse(name, out n) ? n : -1;

@@ -334,7 +334,7 @@ namespace SaveAnywhere
             // Slot 11 has its own fixed colour. Other slots cycle through the ten colours, and
             // anything below 1 counts as slot 1. For example, slot 12 gives (12 - 1) % 10 = 1, the
             // second colour.
-            return slot == 11 ? (Color)new Color32(225, 228, 235, 255) : SlotColors[(Mathf.Max(1, slot) - 1) % SlotColors.Length];
+            return slot == Slots.AutoSlot ? (Color)new Color32(225, 228, 235, 255) : SlotColors[(Mathf.Max(1, slot) - 1) % SlotColors.Length];
         }
 
         public static void Draw(Rect r, int slot, bool empty)

@@ -194,7 +194,7 @@ namespace SaveAnywhere
                 // Keep the spinner up a moment so the pill can be read.
                 while (Time.realtimeSinceStartup < started + 0.9f)
                     yield return null;
-                ShowPill(target == 11 ? "Auto-saved" : (auto ? "Auto-saved" : "Saved") + " to slot " + target,
+                ShowPill(target == Slots.AutoSlot ? "Auto-saved" : (auto ? "Auto-saved" : "Saved") + " to slot " + target,
                     PillKind.Saved, Mathf.Max(1f, started + 3f - Time.realtimeSinceStartup), false);
                 Cloud.QueueUpload(target);
             }

@@ -30,7 +30,7 @@ namespace SaveAnywhere
             }
 
             // An auto-save always goes to slot 11.
-            int target = auto ? 11 : (slot > 0 ? slot : Slots.PickManualSlot());
+            int target = auto ? Slots.AutoSlot : (slot > 0 ? slot : Slots.PickManualSlot());
 
             if (target <= 0) {
                 // A manual save warns every time. An auto-save warns only once until a save finds
@@ -94,7 +94,7 @@ namespace SaveAnywhere
                     Slots.Store(snap, target, auto, w.biomeDepth + 1, sec, PlayerCamera.main.body.charType, RunType.Current(), LayerArt.CurrentIndex(w));
                     // Slot 11 is the auto slot, so an auto-save never replaces the current manual
                     // slot.
-                    if (target != 11) Slots.CurrentSlot = target;
+                    if (target != Slots.AutoSlot) Slots.CurrentSlot = target;
                 } catch (Exception e) { Plugin.Log.LogError("Couldn't write the save slot: " + e); }
                 Plugin.Log.LogInfo((auto ? "Auto-saved" : "Saved") + " layer " + (w.biomeDepth + 1) + " to " + Slots.Name(target) +
                     " with " + ((JArray)snap.Meta["objs"]).Count + " world objects.");

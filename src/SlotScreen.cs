@@ -298,11 +298,11 @@ namespace SaveAnywhere
             // Manual slots beyond the configured count still get cards when a save sits there.
             // With Slots.Count 5 and a save in slot 7, count becomes 7. Slot 11 is skipped because
             // auto-save always takes the first card.
-            foreach (SlotInfo s in list) if (s.Slot > count && s.Slot != 11) count = s.Slot;
+            foreach (SlotInfo s in list) if (s.Slot > count && s.Slot != Slots.AutoSlot) count = s.Slot;
             // Slots that only exist in the cloud get cards too, so another PC's run shows up here.
             if (Plugin.CloudEnabled.Value)
                 foreach (int cs in Cloud.Remote.Keys)
-                    if (cs > count && cs != 11 && cs <= 10) count = cs;
+                    if (cs > count && cs != Slots.AutoSlot && cs <= 10) count = cs;
             // One extra card for auto-save, so count 7 gives 8 cards: auto-save, then slots 1 to
             // 7.
             int total = count + 1;
@@ -354,7 +354,7 @@ namespace SaveAnywhere
             for (int i = 0; i < total; i++)
             {
                 // Card 0 is always slot 11. Card i after that is manual slot i.
-                int slot = (i == 0 ? 11 : i);
+                int slot = (i == 0 ? Slots.AutoSlot : i);
                 Rect r = new Rect(x0 + (i % columns) * (cardW + gap), y0 + (i / columns) * (cardH + gap), cardW, cardH);
                 SlotInfo s = list.FirstOrDefault(delegate (SlotInfo x) { return x.Slot == slot; });
                 DrawCard(r, slot, s, newest);
@@ -466,7 +466,7 @@ namespace SaveAnywhere
             Frame(p, new Color(0.96f, 0.55f, 0.16f), 2f);
 
             DrawIcon(new Rect(p.x + 18f, p.y + 14f, 60f, 40f), 60f);
-            GUI.Label(new Rect(p.x + 90f, p.y + 14f, w - 110f, 40f), (slot == 11 ? "AUTO-SAVE" : "SLOT " + slot) + " IN THE CLOUD", cardBig);
+            GUI.Label(new Rect(p.x + 90f, p.y + 14f, w - 110f, 40f), (slot == Slots.AutoSlot ? "AUTO-SAVE" : "SLOT " + slot) + " IN THE CLOUD", cardBig);
 
             // Upload and share need a cloud that is not off or read-only. Download and delete only
             // wait for it to be idle.
@@ -669,7 +669,7 @@ namespace SaveAnywhere
             if (hasSave) DrawArt(r, s, hover);
             Frame(r, isCurrent ? new Color(0.56f, 0.89f, 0.56f) : ((hover && hasSave) ? new Color(1f, 0.82f, 0.5f) : new Color(1f, 1f, 1f, 0.12f)), isCurrent ? 3f : 2f);
 
-            bool isAuto = slot == 11;
+            bool isAuto = slot == Slots.AutoSlot;
 
             GUI.Label(new Rect(r.x + 14f, r.y + 8f, 150f, 28f), isAuto ? "AUTO-SAVE" : "SLOT " + slot, cardTitle);
 
@@ -855,7 +855,7 @@ namespace SaveAnywhere
             {
                 // The main menu isn't there to load from. The game's own Continue now points at
                 // this slot, so close the screen and leave it to that.
-                Runner.Toast((s.Slot == 11 ? "The auto-save" : "Slot " + s.Slot) + " is ready, press Continue.", false);
+                Runner.Toast((s.Slot == Slots.AutoSlot ? "The auto-save" : "Slot " + s.Slot) + " is ready, press Continue.", false);
                 Close();
                 return;
             }
