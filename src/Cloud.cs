@@ -181,7 +181,7 @@ namespace SaveAnywhere
                 j["runId"] = info.Run ?? "";
             }
             // Must match the X-SA-Version headers and the version compared in Finish.
-            j["modVersion"] = "1.8.1";
+            j["modVersion"] = Plugin.Version;
             j["gameVersion"] = Application.version;
             return j.ToString(Formatting.None);
         }
@@ -232,7 +232,7 @@ namespace SaveAnywhere
                     req.downloadHandler = new DownloadHandlerBuffer();
                     req.SetRequestHeader("Authorization", "Bearer " + id + "." + token);
                     req.SetRequestHeader("X-SA-Meta", p.Meta);
-                    req.SetRequestHeader("X-SA-Version", "1.8.1");
+                    req.SetRequestHeader("X-SA-Version", Plugin.Version);
                     req.timeout = 60;
                     yield return req.SendWebRequest();
                     long code = req.responseCode;
@@ -308,7 +308,7 @@ namespace SaveAnywhere
             queue.Clear();
             if (first)
             {
-                Plugin.Log.LogWarning("The Save Anywhere cloud needs a newer version of the mod (" + (MinVersion.Length > 0 ? MinVersion : "?") + ", this is 1.8.1).");
+                Plugin.Log.LogWarning("The Save Anywhere cloud needs a newer version of the mod (" + (MinVersion.Length > 0 ? MinVersion : "?") + ", this is " + Plugin.Version + ").");
                 Runner.CloudToast("Cloud: update Save Anywhere to keep using cloud saves.", true);
             }
         }
@@ -481,7 +481,7 @@ namespace SaveAnywhere
             // With no account the request goes out without Authorization, as link and recover
             // need.
             if (id != null) req.SetRequestHeader("Authorization", "Bearer " + id + "." + token);
-            req.SetRequestHeader("X-SA-Version", "1.8.1");
+            req.SetRequestHeader("X-SA-Version", Plugin.Version);
             req.timeout = 60;
             yield return req.SendWebRequest();
             into.Code = req.responseCode;
@@ -784,7 +784,7 @@ namespace SaveAnywhere
             req.downloadHandler = new DownloadHandlerBuffer();
             req.SetRequestHeader("Authorization", "Bearer " + id + "." + token);
             req.SetRequestHeader("X-SA-Meta", meta);
-            req.SetRequestHeader("X-SA-Version", "1.8.1");
+            req.SetRequestHeader("X-SA-Version", Plugin.Version);
             req.timeout = 60;
             yield return req.SendWebRequest();
             long code = req.responseCode;
@@ -958,7 +958,7 @@ namespace SaveAnywhere
             State = "checking";
             using (UnityWebRequest req = UnityWebRequest.Get(BaseUrl + "/v1/health"))
             {
-                req.SetRequestHeader("X-SA-Version", "1.8.1");
+                req.SetRequestHeader("X-SA-Version", Plugin.Version);
                 // A short timeout for the health check, against 60 seconds for transfers and 20
                 // for signup.
                 req.timeout = 10;
@@ -1019,11 +1019,11 @@ namespace SaveAnywhere
                 // update. For example, a minVersion of "1.9.0" gives 1009000, which is above
                 // 1008001, so State becomes "update".
                 if (State != "off" && VersionNum(needed) > 0 &&
-                    VersionNum("1.8.1") < VersionNum(needed))
+                    VersionNum(Plugin.Version) < VersionNum(needed))
                 {
                     MinVersion = needed;
                     State = "update";
-                    Plugin.Log.LogWarning("The Save Anywhere cloud needs version " + needed + " or newer (this is 1.8.1).");
+                    Plugin.Log.LogWarning("The Save Anywhere cloud needs version " + needed + " or newer (this is " + Plugin.Version + ").");
                     return;
                 }
                 Plugin.Log.LogInfo("Save Anywhere cloud: " + c + (Message.Length > 0 ? " (" + Message + ")" : "") + ".");
@@ -1045,7 +1045,7 @@ namespace SaveAnywhere
             req.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes("{}"));
             req.uploadHandler.contentType = "application/json";
             req.downloadHandler = new DownloadHandlerBuffer();
-            req.SetRequestHeader("X-SA-Version", "1.8.1");
+            req.SetRequestHeader("X-SA-Version", Plugin.Version);
             req.timeout = 20;
             yield return req.SendWebRequest();
             long code = req.responseCode;

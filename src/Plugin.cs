@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 namespace SaveAnywhere
 {
-    [BepInPlugin("saveanywhere", "Save Anywhere", "1.8.1")]
+    [BepInPlugin("saveanywhere", "Save Anywhere", Version)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Version = "1.8.1";

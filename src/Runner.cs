@@ -567,7 +567,7 @@ namespace SaveAnywhere
                 float w = 680f;
                 cloudRect = new Rect((vw - w) * 0.5f, vh * 0.5f - 260f, w, 0f);
                 cloudRect = GUILayout.Window(5922305, cloudRect, DrawCloudPrompt,
-                    "Save Anywhere 1.8.1");
+                    "Save Anywhere " + Plugin.Version);
                 GUI.FocusWindow(5922305);
             }
             else if (SettingsVisible())
@@ -584,7 +584,7 @@ namespace SaveAnywhere
                 float w = Mathf.Min(760f, vw - 40f);
                 settingsRect = new Rect((vw - w) * 0.5f, Mathf.Max(20f, vh * 0.5f - 330f), w, 0f);
                 settingsRect = GUILayout.Window(5922308, settingsRect, DrawCloudSettings,
-                    "Save Anywhere 1.8.1");
+                    "Save Anywhere " + Plugin.Version);
                 GUI.FocusWindow(5922308);
             }
             else if (InactiveVisible())
@@ -595,7 +595,7 @@ namespace SaveAnywhere
                 float w = Mathf.Min(620f, vw - 40f);
                 Rect iw = new Rect((vw - w) * 0.5f, vh * 0.5f - 200f, w, 0f);
                 GUILayout.Window(5922309, iw, DrawInactive,
-                    "Save Anywhere 1.8.1");
+                    "Save Anywhere " + Plugin.Version);
                 GUI.FocusWindow(5922309);
             }
 

@@ -115,7 +115,7 @@ namespace SaveAnywhere
         {
             Body body = PlayerCamera.main.body;
             var m = new JObject();
-            m["ver"] = "1.8.1";
+            m["ver"] = Plugin.Version;
             m["depth"] = w.biomeDepth;
             m["px"] = body.transform.position.x;
             m["py"] = body.transform.position.y;

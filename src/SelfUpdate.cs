@@ -19,7 +19,7 @@ namespace SaveAnywhere
         {
             // Set before the request so a failed or slow check still counts as done.
             Checked = true;
-            var req = UnityWebRequest.Get(Server + "/v1/latest?app=saveanywhere&have=1.8.1");
+            var req = UnityWebRequest.Get(Server + "/v1/latest?app=saveanywhere&have=" + Plugin.Version);
             req.timeout = 15;
             yield return req.SendWebRequest();
             // Anything but a 200 with a body ends the check silently, and the request is disposed
