@@ -74,8 +74,8 @@ namespace SaveAnywhere
             {
                 if (cb == null) return;
                 cb.SetColor(UnityEngine.Random.value < 0.5f ? Color.magenta : Color.cyan);
-                UsableObject uo0 = g.GetComponent<UsableObject>();
-                if (uo0 != null) UnityEngine.Object.Destroy(uo0);
+                UsableObject usable = g.GetComponent<UsableObject>();
+                if (usable != null) UnityEngine.Object.Destroy(usable);
                 UnityEngine.Object.Destroy(cb);
                 return;
             }

@@ -412,12 +412,12 @@ namespace SaveAnywhere
         // weren't in the save. Anything on the player is left alone.
         static void Cleanup()
         {
-            var cam = PlayerCamera.main.body.transform;
+            var player = PlayerCamera.main.body.transform;
             int removed = 0;
             foreach (var b in UnityEngine.Object.FindObjectsOfType<BuildingEntity>())
             {
                 if (b == null) continue;
-                if (IsUnder(b.transform, cam)) continue;
+                if (IsUnder(b.transform, player)) continue;
                 if (IsAllowed(b.transform)) continue;
                 UnityEngine.Object.Destroy(b.gameObject);
                 removed++;
@@ -432,7 +432,7 @@ namespace SaveAnywhere
                 // Unparented items and ones under a DOSPAWN parent are candidates. Everything else
                 // is skipped.
                 if (p != null && !p.name.StartsWith("DOSPAWN")) continue;
-                if (IsUnder(it.transform, cam)) continue;
+                if (IsUnder(it.transform, player)) continue;
                 if (IsAllowed(it.transform)) continue;
                 UnityEngine.Object.Destroy(it.gameObject);
                 removed++;

@@ -293,8 +293,8 @@ namespace SaveAnywhere
             float w = Mathf.Min(vw - 32f, pad * 2f + tw.x + (busy ? spin + gap : 0f));
             // Lower down normally, at the very top while the pause ring is up;
             // it drops into place a little as it fades in.
-            float realityDeck = high ? 6f : 74f;
-            float y = realityDeck - (1f - Mathf.Clamp01(age / 0.2f)) * 8f;
+            float top = high ? 6f : 74f;
+            float y = top - (1f - Mathf.Clamp01(age / 0.2f)) * 8f;
             Rect r = new Rect((vw - w) * 0.5f, y, w, h);
             Color keep = GUI.color;
 

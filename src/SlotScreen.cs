@@ -700,9 +700,9 @@ namespace SaveAnywhere
             {
                 GUI.Label(new Rect(r.x, r.y + 180f, r.width, 30f), "LAYER " + remote.Layer, cardBig);
                 GUI.Label(new Rect(r.x + 8f, r.y + 208f, r.width - 16f, 22f), BiomeName(remote.Layer), cardText);
-                Color gold = GUI.color; GUI.color = new Color(1f, 0.72f, 0.35f);
+                Color prev = GUI.color; GUI.color = new Color(1f, 0.72f, 0.35f);
                 GUI.Label(new Rect(r.x + 8f, r.y + 232f, r.width - 16f, 22f), CharName(remote.Character), cardText);
-                GUI.color = gold;
+                GUI.color = prev;
                 GUI.Label(new Rect(r.x + 8f, r.y + 254f, r.width - 16f, 20f), string.IsNullOrEmpty(remote.RunType) ? "<color=#888888>Run type unknown</color>" : "<b><color=#9fd4ff>" + remote.RunType + " run</color></b>", cardText);
                 GUI.Label(new Rect(r.x + 8f, r.y + 276f, r.width - 16f, 20f), "Run time " + TimeSpan.FromSeconds(remote.RunTime).ToString().Split('.')[0], cardText);
                 GUI.Label(new Rect(r.x + 8f, r.y + 296f, r.width - 16f, 20f), Cloud.SavedTime(remote).ToString("MMM d, HH:mm"), cardText);
@@ -741,9 +741,9 @@ namespace SaveAnywhere
 
             GUI.Label(new Rect(r.x, r.y + 180f, r.width, 30f), "LAYER " + s.Layer, cardBig);
             GUI.Label(new Rect(r.x + 8f, r.y + 208f, r.width - 16f, 22f), BiomeName(s.Layer), cardText);
-            Color nb = GUI.color; GUI.color = new Color(1f, 0.72f, 0.35f);
+            Color was = GUI.color; GUI.color = new Color(1f, 0.72f, 0.35f);
             GUI.Label(new Rect(r.x + 8f, r.y + 232f, r.width - 16f, 22f), CharName(s.Character), cardText);
-            GUI.color = nb;
+            GUI.color = was;
             GUI.Label(new Rect(r.x + 8f, r.y + 254f, r.width - 16f, 20f), string.IsNullOrEmpty(s.RunType) ? "<color=#888888>Run type unknown</color>" : "<b><color=#9fd4ff>" + s.RunType + " run</color></b>", cardText);
             GUI.Label(new Rect(r.x + 8f, r.y + 276f, r.width - 16f, 20f), "Run time " + TimeSpan.FromSeconds(s.RunTime).ToString().Split('.')[0], cardText);
             GUI.Label(new Rect(r.x + 8f, r.y + 296f, r.width - 16f, 20f), s.SavedAt.ToString("MMM d, HH:mm"), cardText);
