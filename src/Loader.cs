@@ -332,8 +332,6 @@ namespace SaveAnywhere
             var tr = g.GetComponent<TraderScript>();
             if (tr == null) return;
             tr.character = (int)t["char"];
-            // Stored as an int and cast back to the enum. A value the enum doesn't define still
-            // converts.
             tr.valueGiven = (int)t["vg"];
             tr.totalValueGiven = (int)t["tvg"];
             tr.reputation = (float)t["rep"];
@@ -348,6 +346,8 @@ namespace SaveAnywhere
                     id = (string)xo["id"],
                     bought = (bool)xo["b"],
                     value = (int)xo["v"],
+                    // Stored as an int and cast back to the enum. A value the enum doesn't define
+                    // still converts.
                     preference = (TraderScript.TraderItemPreference)Enum.ToObject(
                         typeof(TraderScript.TraderItemPreference), (int)xo["p"]),
                 });

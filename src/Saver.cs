@@ -52,8 +52,8 @@ namespace SaveAnywhere
                 var snap = new Snapshot();
 
                 // The game writes its own save first, and the file is then read back and patched.
-                // Anything that throws after the rewrite at 58 leaves that file written but no
-                // snapshot or slot.
+                // Anything that throws after that rewrite leaves the file written but no snapshot
+                // or slot.
                 SaveSystem.SaveGame();
 
                 byte[] bytes = File.ReadAllBytes(Paths.Save);

@@ -491,13 +491,12 @@ namespace SaveAnywhere
                 if (GUI.Button(new Rect(p.x + 290f, y, 200f, 32f), "SHARE THIS SAVE", btnSmall))
                 {
                     shareCode = null; shareMsg = "Making a share code...";
-                    // The callback runs after later frames, so the slot is kept here. Writing it
-                    // to shareSlot ties the code to that slot: only that slot's panel shows it,
-                    // and OpenPanel clears the code for any other slot.
-                    int thisSlot = slot;   // the card's own, which could be auto-save
-                    Runner.Run(Cloud.Share(thisSlot, delegate (string c, string until, string err)
+                    // The callback runs after later frames. Writing the slot to shareSlot ties
+                    // the code to it: only that slot's panel shows it, and OpenPanel clears the
+                    // code for any other slot.
+                    Runner.Run(Cloud.Share(slot, delegate (string c, string until, string err)
                     {
-                        shareSlot = thisSlot; shareCode = c; shareUntil = until; shareMsg = err;
+                        shareSlot = slot; shareCode = c; shareUntil = until; shareMsg = err;
                     }));
                 }
                 GUI.enabled = true;
@@ -557,10 +556,9 @@ namespace SaveAnywhere
                         {
                             cloudConfirm = null;
                             string version = i == 0 ? null : c.Version;   // the newest is the pointer, no version needed
-                            int s = slot; string v = version;
                             // Whether or not it worked, the local list and the cloud copies are
                             // reloaded so "same as this PC" is current.
-                            Runner.Run(Cloud.Download(s, v, delegate (bool ok) { Refresh(); Runner.Run(Cloud.FetchVersions(slot)); }));
+                            Runner.Run(Cloud.Download(slot, version, delegate (bool ok) { Refresh(); Runner.Run(Cloud.FetchVersions(slot)); }));
                         }
                     }
                     GUI.enabled = true;
@@ -581,8 +579,7 @@ namespace SaveAnywhere
                 else
                 {
                     cloudConfirm = null;
-                    int s = slot;
-                    Runner.Run(Cloud.DeleteRemote(s, delegate { Refresh(); Runner.Run(Cloud.FetchVersions(slot)); }));
+                    Runner.Run(Cloud.DeleteRemote(slot, delegate { Refresh(); Runner.Run(Cloud.FetchVersions(slot)); }));
                 }
             }
             GUI.enabled = true;
@@ -631,9 +628,7 @@ namespace SaveAnywhere
             if (GUI.Button(new Rect(p.x + 296f, y, 160f, 38f), busy ? "LOADING..." : "LOAD", btnSmall))
             {
                 codeMsg = "Getting the shared save...";
-                // The target is fixed at click time, since the loop above runs again every frame.
-                int into = target;
-                Runner.Run(Cloud.FetchShare(codeText, into, delegate (bool ok, string msg)
+                Runner.Run(Cloud.FetchShare(codeText, target, delegate (bool ok, string msg)
                 {
                     codeMsg = (ok ? "<color=#8fe38f>" : "<color=#ff9999>") + msg + "</color>";
                     // The text is cleared only on success, so a mistyped code can be corrected.

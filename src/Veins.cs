@@ -45,9 +45,9 @@ namespace SaveAnywhere
             {
                 JArray pts = new JArray();
                 // Points (1,2),(3,4) are stored as [1,2,3,4].
-                foreach (Vector2 p in cl.points) { pts.Add((float)p.x); pts.Add((float)p.y); }
+                foreach (Vector2 p in cl.points) { pts.Add(p.x); pts.Add(p.y); }
                 o["vp"] = pts;
-                o["vd"] = (float)cl.downwardsVelocity;
+                o["vd"] = cl.downwardsVelocity;
             }
         }
 
